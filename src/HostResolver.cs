@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Net;
 using System.Threading.Tasks;
 
+internal enum ResolutionStatus { Empty, Pending, Ready, Failed }
+
 internal readonly struct HostResolution
 {
     internal readonly ResolutionStatus Status;
