@@ -50,7 +50,8 @@ if (local != null)
 {
     byte[] inside = local.Address.GetAddressBytes();
     inside[3] ^= 1;
-    Console.WriteLine($"Advertised to LAN peer {new IPAddress(inside)}: " + SdrFabric.ResolveAdvertiseIp(new IPAddress(inside)));
+    var lanPeer = new IPAddress(inside);
+    Console.WriteLine($"Advertised to LAN peer {lanPeer}: " + SdrFabric.ResolveAdvertiseIp(lanPeer));
 }
 Console.WriteLine("Advertised to outside peer 198.51.100.20: " + SdrFabric.ResolveAdvertiseIp(IPAddress.Parse("198.51.100.20")));
 
