@@ -143,9 +143,6 @@ internal sealed class RoomLifecycle
         if (packet == null || packet.Length < 12) return false;
         // Reads bytes 8 to 11 as a big-endian id and compares it with the retired challenge.
         int id = (packet[8] << 24) | (packet[9] << 16) | (packet[10] << 8) | packet[11];
-        if (key.StartsWith("udp:", StringComparison.Ordinal) &&
-            packet.Length == 24 && packet[3] == 1 && packet[12] == 5 && id == 0x01AB_CDEF)
-            return true;
         if (retired.TryGetValue(key, out int retiredId) && retiredId == id) return false;
         if (!sessions.Contains(key))
         {

@@ -33,8 +33,7 @@ public class RoomLifecycleTests
         Assert.False(_life.Accept("udp:new", data));
         Assert.False(_life.Accept("udp:new", JobTests.Connect(7)[..12]));
         Assert.True(_life.Accept("udp:known", data));
-        Assert.True(_life.Accept("udp:probe", ping));
-        Assert.False(_life.Accept("steam:probe", ping));
+        Assert.False(_life.Accept("udp:probe", ping));
 
         _life.ObserveHost(9);
         _life.EndHost();
