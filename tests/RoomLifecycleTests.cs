@@ -25,13 +25,13 @@ public class RoomLifecycleTests
     {
         byte[] ping = new byte[24];
         ping[3] = 1; ping[12] = 5; ping[8] = 0x01; ping[9] = 0xAB; ping[10] = 0xCD; ping[11] = 0xEF;
-        byte[] data = JobTests.Connect(7);
+        byte[] data = PluginTests.Connect(7);
         data[12] = 6;
         AddSession("udp:known", 7);
 
-        Assert.True(_life.Accept("udp:new", JobTests.Connect(7)));
+        Assert.True(_life.Accept("udp:new", PluginTests.Connect(7)));
         Assert.False(_life.Accept("udp:new", data));
-        Assert.False(_life.Accept("udp:new", JobTests.Connect(7)[..12]));
+        Assert.False(_life.Accept("udp:new", PluginTests.Connect(7)[..12]));
         Assert.True(_life.Accept("udp:known", data));
         Assert.False(_life.Accept("udp:probe", ping));
 
@@ -39,7 +39,7 @@ public class RoomLifecycleTests
         _life.EndHost();
         Assert.True(_life.Accept("loopback:7777", data));
         Assert.False(_life.Accept("loopback:7778", data));
-        Assert.False(_life.Accept("udp:new", JobTests.Connect(7)));
+        Assert.False(_life.Accept("udp:new", PluginTests.Connect(7)));
     }
 
     [Fact]
@@ -56,7 +56,7 @@ public class RoomLifecycleTests
         Assert.Empty(VirtualServer.Rooms);
         Assert.Equal(3, _sent.Count);
         Assert.All(_sent, d => Assert.Equal((byte)0x34, d[11]));
-        Assert.False(_life.Accept("udp:guest", JobTests.Connect(0x1234)));
-        Assert.True(_life.Accept("udp:guest", JobTests.Connect(0x5678)));
+        Assert.False(_life.Accept("udp:guest", PluginTests.Connect(0x1234)));
+        Assert.True(_life.Accept("udp:guest", PluginTests.Connect(0x5678)));
     }
 }

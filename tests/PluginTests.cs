@@ -45,7 +45,7 @@ internal sealed class Loaded : IDisposable
     }
 }
 
-public class JobTests
+public class PluginTests
 {
     private const string Key = "sakura_direct_v1";
     private const string Host = "[Host]\nHostIPv4 = 203.0.113.7\n";
