@@ -82,9 +82,9 @@ public sealed class Plugin : BaseUnityPlugin
             Assembly a = typeof(ModConfig).Assembly;
             Type virtualServer = a.GetType("RepoSteamTransport.Transport.VirtualServer", true)!;
             Type codec = a.GetType("RepoSteamTransport.Transport.EnetCodec", true)!;
-            Type? lobbyManager = FindType("SteamLobbyManager");
+            Type lobbyManager = FindType("SteamLobbyManager");
             _lifecycle = new RoomLifecycle(virtualServer, codec, message => Logger.LogInfo(message));
-            _lifecycle.Install(_harmony, virtualServer, lobbyManager!);
+            _lifecycle.Install(_harmony, virtualServer, lobbyManager);
             _harmony.Patch(target,
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(TargetPrefix)));
             _harmony.Patch(advertise,
@@ -321,7 +321,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (RoomLifecycle.Current == _lifecycle) RoomLifecycle.Current = null;
     }
 
-    private static Type? FindType(string name)
+    private static Type FindType(string name)
     {
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
