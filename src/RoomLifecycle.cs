@@ -116,7 +116,7 @@ internal sealed class RoomLifecycle
                 {
                     byte[] packet = (byte[])disconnect.Invoke(null, null)!;
                     byte[] framed = (byte[])datagram.Invoke(null,
-                        new object[] { (int)peerId.GetValue(value)!, Environment.TickCount, id, new List<byte[]> { packet } })!;
+                        new object[] { peerId.GetValue(value)!, Environment.TickCount, id, new List<byte[]> { packet } })!;
                     var action = (Action<byte[]>)send.GetValue(value)!;
                     // The disconnect is sent three times because it is a single unacknowledged
                     // datagram.
